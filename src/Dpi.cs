@@ -11,7 +11,7 @@ internal static class Dpi
     {
         // DeviceDpi is only read once the handle exists; before that 96 is assumed. Example: 144
         // DPI gives 1.5, so Px(10) is 15.
-        int dpi = control.IsHandleCreated ? control.DeviceDpi : 96;
+        int dpi = control.IsHandleCreated ? (int)NativeMethods.GetDpiForWindow(control.Handle) : 96;
         return dpi <= 0 ? 1 : dpi / 96f;
     }
 

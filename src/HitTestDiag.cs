@@ -94,7 +94,7 @@ internal static class HitTestDiag
             NativeMethods.GetScreenSize(out var sw, out var sh);
             var onScreen = wr.Left >= 0 && wr.Top >= 0 && wr.Right <= sw && wr.Bottom <= sh;
 
-            sb.AppendLine($"DeviceDpi = {form.DeviceDpi}，scale = {scale}");
+            sb.AppendLine($"DeviceDpi = {NativeMethods.GetDpiForWindow(form.Handle)}，scale = {scale}");
             sb.AppendLine($"ClientSize(WinForms) = {form.ClientSize.Width} x {form.ClientSize.Height}");
             sb.AppendLine($"GetClientRect(物理像素) = {rc.Right - rc.Left} x {rc.Bottom - rc.Top}");
             sb.AppendLine($"GetWindowRect(物理像素) = ({wr.Left},{wr.Top})..({wr.Right},{wr.Bottom})");
@@ -102,7 +102,7 @@ internal static class HitTestDiag
             sb.AppendLine($"Screen.WorkingArea = {Screen.FromHandle(form.Handle).WorkingArea}");
             // Math.Max(1, ...) avoids dividing by zero when the client width is 0.
             sb.AppendLine($"物理/逻辑换算比 = {(float)(rc.Right - rc.Left) / Math.Max(1, form.ClientSize.Width):F2}");
-            sb.AppendLine($"TabStrip.Bounds = {tabs.Bounds}，TabStrip.DeviceDpi = {tabs.DeviceDpi}");
+            sb.AppendLine($"TabStrip.Bounds = {tabs.Bounds}，TabStrip.DeviceDpi = {NativeMethods.GetDpiForWindow(tabs.Handle)}");
             if (!onScreen)
             {
                 sb.AppendLine("警告：窗口有部分在屏幕外，右上角按钮可能根本点不到（已由 FitToScreen 自动收敛）。");

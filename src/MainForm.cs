@@ -326,8 +326,8 @@ internal sealed class MainForm : Form
         var p = _tabs.PointToClient(Cursor.Position);
         // Keeps the bubble at least 4 px from the left edge and about 230 px clear of the strip's
         // right edge.
-        var x = Math.Clamp(p.X + 12, 4, Math.Max(4, _tabs.Width - 230));
-        var y = Math.Clamp(p.Y + 18, 4, _tabs.Height + 6);
+        var x = Math.Min(Math.Max(p.X + 12, 4), Math.Max(4, _tabs.Width - 230));
+        var y = Math.Min(Math.Max(p.Y + 18, 4), _tabs.Height + 6);
         _hint.Show(text, _tabs, x, y, duration);
     }
 
@@ -457,7 +457,7 @@ internal sealed class MainForm : Form
     ///   标题栏双击切换最大化 / 还原；过滤短时间内的双重调用。</summary>
     private void ToggleMaximizeOnce()
     {
-        var now = Environment.TickCount64;
+        var now = System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
         // Calls within 350 ms are ignored. The initial -1000 lets the first call through.
         if (now - _lastToggleTick < 350) return;
         _lastToggleTick = now;
