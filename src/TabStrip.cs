@@ -137,9 +137,10 @@ internal sealed class TabStrip : Control
         if (e.Button != MouseButtons.Left || e.Clicks > 1) return;
         switch (Hit(e.Location, out int index))
         {
-            case TabHit.Tab:
+            case TabHit.Tab when !(IsLocked(index) && CloseRectangle(index).Contains(e.Location)):
                 TabSelected?.Invoke(index);
                 break;
+            case TabHit.Tab:   // 锁定标签的锁形标记：照常请求关闭，由 MainForm 拒绝并提示
             case TabHit.TabClose:
                 TabClosed?.Invoke(index);
                 break;
