@@ -185,4 +185,62 @@ public class MainWindowTests
         app.Press(App.Center(app.Tabs.CloseRectangle(0)));
         app.WaitTabs(0);
     });
+
+    [Fact]
+    public void Window_buttons_close_everything_and_with_a_window_manager_minimize_and_maximize() => Ui.Run(() =>
+    {
+        Ui.Config(Ui.Raw());
+        using (var app = new App())
+        {
+            app.Click("打开");
+            app.WaitTabs(1);
+            app.Press(App.Center(app.Tabs.PlusRectangle));
+            Ui.OpenMenu().Items.OfType<ToolStripMenuItem>().First(i => i.Enabled).PerformClick();
+            app.WaitTabs(2);
+            var processes = app.Open.Select(s => s.Process).ToList();
+            app.Press(app.Sys(2));
+            Assert.True(Ui.Until(() => !app.Form.Visible && processes.All(p => !Ui.Alive(p))));
+        }
+
+        // 最小化和最大化由窗口管理器执行：这里用 openbox。
+        using var openbox = Process.Start(new ProcessStartInfo("openbox") { UseShellExecute = false })!;
+        try
+        {
+            Ui.Pump(1000);
+            NativeMethods.GetScreenSize(out int screenWidth, out _);
+            using (var app = new App())
+            {
+                app.Press(app.Sys(0));
+                Assert.True(Ui.Until(() => !Ui.Shown(app.Form.Handle), 5000), "最小化");
+            }
+            using (var app = new App())
+            {
+                app.Press(app.Sys(1));
+                Assert.True(Ui.Until(() => app.Form.Width == screenWidth, 5000), "最大化按钮");
+            }
+            using (var app = new App())
+            {
+                app.Press(new Point(app.Sys(0).X - Dpi.Px(app.Tabs, 80), app.Tabs.Height / 2), 2);
+                Assert.True(Ui.Until(() => app.Form.Width == screenWidth, 5000), "双击空白处");
+            }
+        }
+        finally
+        {
+            openbox.Kill();
+            openbox.WaitForExit();
+        }
+    });
+
+    [Fact]
+    public void At_144_dpi_the_window_and_the_strip_are_one_and_a_half_times_larger()
+    {
+        var run = Process.Start(new ProcessStartInfo("xvfb-run",
+            $"-a -s \"-screen 0 1920x1080x24 -dpi 144\" mono \"{Path.Combine(AppContext.BaseDirectory, "PuttyTab.exe")}\" --hittest")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        string log = run.StandardOutput.ReadToEnd();
+        run.WaitForExit();
+        Assert.Equal(0, run.ExitCode);
+        Assert.Contains("ClientSize(WinForms) = 1500 x 960", log);
+        Assert.Contains("Height=60}", log);
+    }
 }
