@@ -184,6 +184,16 @@ internal sealed class App : IDisposable
     /// <summary>打开后等到第 count 个标签出现。</summary>
     public void WaitTabs(int count) => Assert.True(Ui.Until(() => Open.Count == count), $"标签数应为 {count}，实际 {Open.Count}");
 
+    /// <summary>用「打开」按钮和「+」菜单各打开一个标签。</summary>
+    public void OpenTwo()
+    {
+        Click("打开");
+        WaitTabs(1);
+        Press(Center(Tabs.PlusRectangle));
+        Ui.OpenMenu().Items.OfType<ToolStripMenuItem>().First(i => i.Enabled).PerformClick();
+        WaitTabs(2);
+    }
+
     /// <summary>在标签条上按下鼠标左键；clicks 为 2 时是双击（第二次按下后再发 DoubleClick）。</summary>
     public void Press(Point p, int clicks = 1)
     {

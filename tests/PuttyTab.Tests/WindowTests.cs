@@ -145,11 +145,7 @@ public class MainWindowTests
     {
         Ui.Config(Ui.Raw());
         using var app = new App();
-        app.Click("打开");
-        app.WaitTabs(1);
-        app.Press(App.Center(app.Tabs.PlusRectangle));
-        Ui.OpenMenu().Items.OfType<ToolStripMenuItem>().First(i => i.Enabled).PerformClick();
-        app.WaitTabs(2);
+        app.OpenTwo();
         var (first, second) = (app.Open[0].Process, app.Open[1].Process);
 
         app.Press(App.Center(app.Tabs.CloseRectangle(1)));
@@ -192,11 +188,7 @@ public class MainWindowTests
         Ui.Config(Ui.Raw());
         using (var app = new App())
         {
-            app.Click("打开");
-            app.WaitTabs(1);
-            app.Press(App.Center(app.Tabs.PlusRectangle));
-            Ui.OpenMenu().Items.OfType<ToolStripMenuItem>().First(i => i.Enabled).PerformClick();
-            app.WaitTabs(2);
+            app.OpenTwo();
             var processes = app.Open.Select(s => s.Process).ToList();
             app.Press(app.Sys(2));
             Assert.True(Ui.Until(() => !app.Form.Visible && processes.All(p => !Ui.Alive(p))));
