@@ -29,19 +29,19 @@ internal sealed class StartPage : Panel
     public StartPage()
     {
         BackColor = Color.White;
-        AddButton("打开", () => { if (Selected is { } item) OpenRequested?.Invoke(item); }, primary: true);
+        AddButton("打开", OpenSelected, primary: true);
         AddButton("添加", () => AddRequested?.Invoke());
         AddButton("编辑", () => EditRequested?.Invoke());
         AddButton("删除", () => DeleteRequested?.Invoke());
         AddButton("PuTTY 路径…", () => SettingsRequested?.Invoke());
 
         _list.DrawItem += DrawItem;
-        _list.DoubleClick += (_, _) => { if (Selected is { } item) OpenRequested?.Invoke(item); };
+        _list.DoubleClick += (_, _) => OpenSelected();
         _list.KeyDown += (_, e) =>
         {
-            if (e.KeyCode != Keys.Enter || Selected is not { } item) return;
+            if (e.KeyCode != Keys.Enter || Selected is null) return;
             e.Handled = true;
-            OpenRequested?.Invoke(item);
+            OpenSelected();
         };
         // 先加 Fill 的列表，再加 Top 的按钮条，按钮条才会占据顶部。
         Controls.Add(_list);
@@ -50,6 +50,11 @@ internal sealed class StartPage : Panel
     }
 
     public SessionItem? Selected => _list.SelectedItem as SessionItem;
+
+    private void OpenSelected()
+    {
+        if (Selected is { } item) OpenRequested?.Invoke(item);
+    }
 
     /// <summary>重新填充列表；原来选中的项还在就继续选中它，否则停在原来的位置。</summary>
     public void SetSessions(List<SessionItem> sessions)
