@@ -4,7 +4,9 @@
  * under Mono on X11. An HWND is the X window id; a region is a heap rectangle. Each answer comes
  * from the X server's state. SendMessage goes to Mono's own XplatUI.SendMessage (found through
  * the Mono embedding API), so a form's WndProc answers it. Mono reaches this library through the
- * <dllmap> lines of the mono-config that the Makefile beside this file writes.
+ * <dllmap> lines of the mono-config that the Makefile beside this file writes. Under a window
+ * manager, EnumWindows looks through its frames, SetParent takes a window back from it, and a
+ * caption drag asks it to move the window.
  */
 #define _GNU_SOURCE
 #include <X11/Xatom.h>
@@ -26,7 +28,9 @@ typedef struct { int x, y; } POINT;
 typedef BOOL (*ENUMPROC)(HWND, intptr_t);
 
 #define WM_NCHITTEST 0x0084
+#define WM_NCLBUTTONDOWN 0x00A1
 #define HTCLIENT 1
+#define HTCAPTION 2
 #define WS_CHILD 0x40000000L
 #define WS_VISIBLE 0x10000000L
 #define WS_OVERLAPPEDWINDOW 0x00CF0000L
@@ -91,6 +95,32 @@ static Window parent_of(Display *d, Window w)
     if (!XQueryTree(d, w, &root, &parent, &children, &n)) return 0;
     if (children) XFree(children);
     return parent == root ? 0 : parent;
+}
+
+/* The window manager holds the window: it has WM_STATE, and that is not Withdrawn. */
+static int managed(Display *d, Window w)
+{
+    Atom atom = XInternAtom(d, "WM_STATE", False), type;
+    int format, held = 0;
+    unsigned long n, after;
+    unsigned char *data = NULL;
+    if (XGetWindowProperty(d, w, atom, 0, 1, False, atom, &type, &format, &n, &after, &data) == Success
+        && data && n == 1 && format == 32)
+        held = *(unsigned long *)data != WithdrawnState;
+    if (data) XFree(data);
+    return held;
+}
+
+/* ICCCM's client window of a top-level window: w or the first window inside it that is managed; 0 for none. */
+static Window client_of(Display *d, Window w)
+{
+    Window root, parent, *children = NULL, found = 0;
+    unsigned int n, i;
+    if (managed(d, w)) return w;
+    if (!XQueryTree(d, w, &root, &parent, &children, &n)) return 0;
+    for (i = 0; i < n && !found; i++) found = client_of(d, children[i]);
+    if (children) XFree(children);
+    return found;
 }
 
 static int screen_rect(Display *d, HWND w, RECT *r)
@@ -260,15 +290,25 @@ HWND GetParent(HWND w)
     LEAVE(w ? parent_of(d, w) : 0);
 }
 
-/* Keeps the window's position, now relative to the new parent (root for 0); returns the old parent. */
+/* Keeps the window's position, now relative to the new parent (root for 0); returns the old parent.
+   A window that the window manager holds is first taken back from it, as an embedder does:
+   withdrawn, and once the manager has let it go (no WM_STATE, parent back on the root),
+   reparented and mapped. */
 HWND SetParent(HWND w, HWND parent)
 {
     XWindowAttributes a;
     Window old;
+    int held, i;
     ENTER(0);
     if (!attributes(d, w, &a)) LEAVE(0);
-    old = parent_of(d, w);
+    held = managed(d, w);
+    old = held ? 0 : parent_of(d, w);
+    if (held) {
+        XWithdrawWindow(d, w, XScreenNumberOfScreen(a.screen));
+        for (i = 0; i < 200 && synced(d) && (managed(d, w) || parent_of(d, w) != 0); i++) usleep(10000);
+    }
     XReparentWindow(d, w, parent ? parent : a.root, a.x, a.y);
+    if (held) XMapWindow(d, w);
     LEAVE(synced(d) ? (old ? old : a.root) : 0);
 }
 
@@ -287,13 +327,6 @@ BOOL AttachThreadInput(unsigned int from, unsigned int to, BOOL attach)
     return 1;
 }
 
-BOOL ReleaseCapture(void)
-{
-    ENTER(0);
-    XUngrabPointer(d, CurrentTime);
-    LEAVE(synced(d));
-}
-
 HWND GetForegroundWindow(void)
 {
     Window focus, up;
@@ -309,7 +342,8 @@ static int focus_on(Display *d, HWND w)
 {
     XWindowAttributes a;
     if (!attributes(d, w, &a) || a.map_state != IsViewable) return 0;
-    XSetInputFocus(d, w, RevertToParent, CurrentTime);
+    /* When w goes, the keyboard stays on the screen, as it stays with the program on Windows. */
+    XSetInputFocus(d, w, RevertToPointerRoot, CurrentTime);
     return synced(d);
 }
 
@@ -356,12 +390,18 @@ static void collect(Display *d, Window w, int deep, List *list)
     if (children) XFree(children);
 }
 
+/* For the root's children, EnumWindows gives each one's client window, the program's own window
+   inside a window manager's frame (or the child itself where it holds none), as Windows gives the
+   programs' top-level windows. */
 static BOOL enumerate(HWND w, int deep, ENUMPROC proc, intptr_t param)
 {
     List list = { 0 };
     size_t i;
+    Window client;
     ENTER(0);
     collect(d, w ? w : DefaultRootWindow(d), deep, &list);
+    for (i = 0; !w && i < list.count; i++)
+        if ((client = client_of(d, list.items[i])) != 0) list.items[i] = client;
     leave();
     for (i = 0; i < list.count && proc(list.items[i], param); i++) {}
     free(list.items);
@@ -452,7 +492,7 @@ static long style_of(Display *d, HWND w, int index)
     long value;
     int top;
     if (!attributes(d, w, &a)) return 0;
-    top = parent_of(d, w) == 0;
+    top = parent_of(d, w) == 0 || managed(d, w);
     value = index == GWL_STYLE ? (top ? WS_OVERLAPPEDWINDOW : WS_CHILD) : (top ? WS_EX_WINDOWEDGE : 0);
     if (XGetWindowProperty(d, w, XInternAtom(d, index == GWL_STYLE ? "_WIN32_STYLE" : "_WIN32_EXSTYLE", False), 0, 1,
                            False, XA_CARDINAL, &type, &format, &n, &after, &data) == Success && data && n == 1)
@@ -548,12 +588,13 @@ int GetWindowRgn(HWND w, void *region)
 
 /* ---- messages and threads ---- */
 
-static void *send_method;
+static void *send_method, *grab_info_method, *ungrab_method;
 static void *(*runtime_invoke)(void *, void *, void **, void **);
 static void *(*object_unbox)(void *);
 
-/* System.Windows.Forms.XplatUI.SendMessage(IntPtr, Msg, IntPtr, IntPtr) of the running Mono. */
-static int find_send_method(void)
+/* SendMessage(IntPtr, Msg, IntPtr, IntPtr), GrabInfo and UngrabWindow of the running Mono's
+   System.Windows.Forms.XplatUI. */
+static int find_methods(void)
 {
     void *(*image_loaded)(const char *) = dlsym(RTLD_DEFAULT, "mono_image_loaded");
     void *(*class_from_name)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
@@ -564,8 +605,63 @@ static int find_send_method(void)
     if (!image_loaded || !class_from_name || !method_from_name || !runtime_invoke || !object_unbox) return 0;
     if (!(image = image_loaded("System.Windows.Forms"))) return 0;
     if (!(klass = class_from_name(image, "System.Windows.Forms", "XplatUI"))) return 0;
+    grab_info_method = method_from_name(klass, "GrabInfo", 3);
+    ungrab_method = method_from_name(klass, "UngrabWindow", 1);
+    if (!grab_info_method || !ungrab_method) return 0;
     send_method = method_from_name(klass, "SendMessage", 4);
     return send_method != NULL;
+}
+
+static int xplatui_ready(void)
+{
+    int ready;
+    pthread_mutex_lock(&lock);
+    ready = send_method || find_methods();
+    pthread_mutex_unlock(&lock);
+    return ready;
+}
+
+/* The pointer grab is Mono's, on its own connection: XplatUI.GrabInfo names the window that
+   holds it, and XplatUI.UngrabWindow releases it, as Mono's own forms do. */
+BOOL ReleaseCapture(void)
+{
+    intptr_t handle = 0;
+    char confined = 0;
+    int area[4];
+    void *info_args[3] = { &handle, &confined, area }, *ungrab_args[1] = { &handle };
+    void *exception = NULL;
+    if (!xplatui_ready()) return 0;
+    runtime_invoke(grab_info_method, NULL, info_args, &exception);
+    if (!exception) runtime_invoke(ungrab_method, NULL, ungrab_args, &exception);
+    return exception == NULL;
+}
+
+/* As DefWindowProc's move loop: asks the window manager to move the window's top-level window
+   (the ancestor it holds) from the pointer's position, with EWMH _NET_WM_MOVERESIZE (direction
+   8, move; button 1). Without a window manager nothing holds it and nothing moves. */
+static void start_move(HWND w)
+{
+    XEvent e = { 0 };
+    Window root, child;
+    int x, y, wx, wy;
+    unsigned int mask;
+    ENTER();
+    while (w && !managed(d, w)) w = parent_of(d, w);
+    root = DefaultRootWindow(d);
+    if (w && XQueryPointer(d, root, &root, &child, &x, &y, &wx, &wy, &mask)) {
+        e.xclient.type = ClientMessage;
+        e.xclient.window = w;
+        e.xclient.message_type = XInternAtom(d, "_NET_WM_MOVERESIZE", False);
+        e.xclient.format = 32;
+        e.xclient.data.l[0] = x;
+        e.xclient.data.l[1] = y;
+        e.xclient.data.l[2] = 8;
+        e.xclient.data.l[3] = 1;
+        e.xclient.data.l[4] = 1;
+        XSendEvent(d, root, False, SubstructureRedirectMask | SubstructureNotifyMask, &e);
+        XFlush(d);
+    }
+    leave();
 }
 
 intptr_t SendMessageW(HWND w, unsigned int message, intptr_t wparam, intptr_t lparam)
@@ -577,10 +673,7 @@ intptr_t SendMessageW(HWND w, unsigned int message, intptr_t wparam, intptr_t lp
     RECT r;
     int x = (short)(lparam & 0xFFFF), y = (short)((lparam >> 16) & 0xFFFF);
 
-    pthread_mutex_lock(&lock);
-    int ready = send_method || find_send_method();
-    pthread_mutex_unlock(&lock);
-    if (ready) {
+    if (xplatui_ready()) {
         boxed = runtime_invoke(send_method, NULL, args, &exception);
         if (boxed && !exception) result = *(intptr_t *)object_unbox(boxed);
     }
@@ -588,6 +681,7 @@ intptr_t SendMessageW(HWND w, unsigned int message, intptr_t wparam, intptr_t lp
     if (message == WM_NCHITTEST && result == 0 && GetWindowRect(w, &r)
         && x >= r.left && x < r.right && y >= r.top && y < r.bottom)
         result = HTCLIENT;
+    if (message == WM_NCLBUTTONDOWN && wparam == HTCAPTION) start_move(w);
     return result;
 }
 
