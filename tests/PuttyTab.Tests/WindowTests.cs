@@ -202,6 +202,14 @@ public class MainWindowTests
             NativeMethods.GetScreenSize(out int screenWidth, out _);
             using (var app = new App())
             {
+                // 窗口管理器接管着 PuTTY 的窗口时，也要把它嵌进宿主面板（没捕获到时关掉提示框，让断言失败）。
+                using var dialogs = new Dialogs().Answer("OK");
+                app.Click("打开");
+                app.WaitTabs(1);
+                Assert.Equal(Ui.Get<Panel>(app.Form, "_host").Handle, NativeMethods.GetParent(app.Open[0].WindowHandle));
+            }
+            using (var app = new App())
+            {
                 app.Press(app.Sys(0));
                 Assert.True(Ui.Until(() => !Ui.Shown(app.Form.Handle), 5000), "最小化");
             }
