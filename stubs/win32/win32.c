@@ -638,7 +638,8 @@ BOOL ReleaseCapture(void)
 
 /* As DefWindowProc's move loop: asks the window manager to move the window's top-level window
    (the ancestor it holds) from the pointer's position, with EWMH _NET_WM_MOVERESIZE (direction
-   8, move; button 1). Without a window manager nothing holds it and nothing moves. */
+   8, move; button 1). Only while button 1 is down: the loop ends at once when it is already up,
+   so a quick click moves nothing. Without a window manager nothing holds it and nothing moves. */
 static void start_move(HWND w)
 {
     XEvent e = { 0 };
@@ -648,7 +649,7 @@ static void start_move(HWND w)
     ENTER();
     while (w && !managed(d, w)) w = parent_of(d, w);
     root = DefaultRootWindow(d);
-    if (w && XQueryPointer(d, root, &root, &child, &x, &y, &wx, &wy, &mask)) {
+    if (w && XQueryPointer(d, root, &root, &child, &x, &y, &wx, &wy, &mask) && (mask & Button1Mask)) {
         e.xclient.type = ClientMessage;
         e.xclient.window = w;
         e.xclient.message_type = XInternAtom(d, "_NET_WM_MOVERESIZE", False);
