@@ -97,18 +97,26 @@ static Window parent_of(Display *d, Window w)
     return parent == root ? 0 : parent;
 }
 
+/* The first value of a 32-bit property of the given type; 0 when w has none. */
+static int property_long(Display *d, Window w, Atom name, Atom type, unsigned long *value)
+{
+    Atom actual;
+    int format, found;
+    unsigned long n, after;
+    unsigned char *data = NULL;
+    found = XGetWindowProperty(d, w, name, 0, 1, False, type, &actual, &format, &n, &after, &data) == Success
+            && data && n == 1 && format == 32;
+    if (found) *value = *(unsigned long *)data;
+    if (data) XFree(data);
+    return found;
+}
+
 /* The window manager holds the window: it has WM_STATE, and that is not Withdrawn. */
 static int managed(Display *d, Window w)
 {
-    Atom atom = XInternAtom(d, "WM_STATE", False), type;
-    int format, held = 0;
-    unsigned long n, after;
-    unsigned char *data = NULL;
-    if (XGetWindowProperty(d, w, atom, 0, 1, False, atom, &type, &format, &n, &after, &data) == Success
-        && data && n == 1 && format == 32)
-        held = *(unsigned long *)data != WithdrawnState;
-    if (data) XFree(data);
-    return held;
+    Atom atom = XInternAtom(d, "WM_STATE", False);
+    unsigned long state;
+    return property_long(d, w, atom, atom, &state) && state != WithdrawnState;
 }
 
 /* ICCCM's client window of a top-level window: w or the first window inside it that is managed; 0 for none. */
@@ -422,14 +430,7 @@ unsigned int GetWindowThreadProcessId(HWND w, unsigned int *process)
     ENTER(0);
     atom = XInternAtom(d, "_NET_WM_PID", False);
     while (w && !pid && !failed) {
-        Atom type;
-        int format;
-        unsigned long n, after;
-        unsigned char *data = NULL;
-        if (XGetWindowProperty(d, w, atom, 0, 1, False, XA_CARDINAL, &type, &format, &n, &after, &data) == Success
-            && data && n == 1 && format == 32)
-            pid = *(unsigned long *)data;
-        if (data) XFree(data);
+        property_long(d, w, atom, XA_CARDINAL, &pid);
         w = parent_of(d, w);
     }
     if (process) *process = (unsigned int)pid;
@@ -485,19 +486,15 @@ int GetWindowTextW(HWND w, WCHAR *buffer, int max)
 static long style_of(Display *d, HWND w, int index)
 {
     XWindowAttributes a;
-    Atom type;
-    int format;
-    unsigned long n, after;
-    unsigned char *data = NULL;
+    unsigned long stored;
     long value;
     int top;
     if (!attributes(d, w, &a)) return 0;
     top = parent_of(d, w) == 0 || managed(d, w);
     value = index == GWL_STYLE ? (top ? WS_OVERLAPPEDWINDOW : WS_CHILD) : (top ? WS_EX_WINDOWEDGE : 0);
-    if (XGetWindowProperty(d, w, XInternAtom(d, index == GWL_STYLE ? "_WIN32_STYLE" : "_WIN32_EXSTYLE", False), 0, 1,
-                           False, XA_CARDINAL, &type, &format, &n, &after, &data) == Success && data && n == 1)
-        value = (long)(uint32_t)*(unsigned long *)data;
-    if (data) XFree(data);
+    if (property_long(d, w, XInternAtom(d, index == GWL_STYLE ? "_WIN32_STYLE" : "_WIN32_EXSTYLE", False),
+                      XA_CARDINAL, &stored))
+        value = (long)(uint32_t)stored;
     if (index == GWL_STYLE) value = (value & ~WS_VISIBLE) | (a.map_state == IsViewable ? WS_VISIBLE : 0);
     return value;
 }
