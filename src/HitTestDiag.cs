@@ -83,8 +83,8 @@ internal static class HitTestDiag
             if (tabs is null || page is null)
             {
                 sb.AppendLine("未找到 TabStrip / StartPage，诊断中止");
-                // Returning here runs only the finally block, so nothing is written to hittest.log
-                // or the console.
+                File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "hittest.log"), sb.ToString(), Encoding.UTF8);
+                Console.WriteLine(sb.ToString());
                 return 2;
             }
 
@@ -247,7 +247,8 @@ internal static class HitTestDiag
         {
             // 主屏之外点不到该控件；这类期望放到窗口内部检查。
             pass = false;
-            bad++;
+            // A point whose result also differs is counted once, by the check below.
+            if (v == expected) bad++;
         }
 
         sb.AppendLine($"  {name}: screen={screen}，form.PointToClient={form.PointToClient(screen)}，"
