@@ -62,10 +62,12 @@ internal sealed class EmbeddedSession
             puttyWindow = NativeMethods.FindWindowByProcessId(unchecked((uint)process.Id));
             if (puttyWindow != IntPtr.Zero) break;
         }
-        // The process is killed if still running, so no unembedded putty is left behind.
+        // The process is killed if still running, so no unembedded putty is left behind, and its
+        // handle is released.
         if (puttyWindow == IntPtr.Zero)
         {
             try { if (!process.HasExited) process.Kill(); } catch { }
+            process.Dispose();
             throw new InvalidOperationException("已启动 putty.exe，但 12 秒内没有捕获到它的窗口（可能是登录框或报错弹窗）。");
         }
 

@@ -342,6 +342,9 @@ internal sealed class MainForm : Form
             {
                 var i = _open.IndexOf(session);
                 if (i >= 0) RemoveSession(i, closeProcess: false);
+                // The process has exited, whether closed from its tab or on its own, so its handle
+                // is released here.
+                session.Process.Dispose();
             }));
         }
         catch (InvalidOperationException) { }
@@ -386,6 +389,16 @@ internal sealed class MainForm : Form
         };
         menu.RenderMode = ToolStripRenderMode.System;
         menu.ShowImageMargin = false;
+        var bold = Dpi.UiFont(9f, true);
+        // A clicked item's Click can come after Closed, so the menu, its items and both fonts are
+        // released from the message queue, once that click has been handled.
+        menu.Closed += (_, _) => BeginInvoke(new Action(() =>
+        {
+            var font = menu.Font;
+            menu.Dispose();
+            font.Dispose();
+            bold.Dispose();
+        }));
 
         // Blank or whitespace groups merge under the empty key, which sorts first. Headers appear
         // only when there is more than one group.
@@ -407,7 +420,7 @@ internal sealed class MainForm : Form
                     var header = new ToolStripMenuItem(g.Key.Length == 0 ? "未分组" : g.Key)
                     {
                         Enabled = false,
-                        Font = Dpi.UiFont(9f, true),
+                        Font = bold,
                         ForeColor = Color.FromArgb(0x2f, 0x6f, 0xd0),
                     };
                     menu.Items.Add(header);
