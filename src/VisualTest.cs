@@ -14,7 +14,7 @@ internal static class VisualTest
 {
     /// <summary>
     /// Runs its own message loop. The timer closes the form after 9 seconds, and FormClosing then
-    /// ends the session.
+    /// ends the session, or the end of Run does once a start still running has finished.
     /// </summary>
     public static void Run()
     {
@@ -31,6 +31,7 @@ internal static class VisualTest
         form.Controls.Add(host);
 
         EmbeddedSession? session = null;
+        System.Threading.Tasks.Task<EmbeddedSession>? start = null;
         var timer = new System.Windows.Forms.Timer { Interval = 9000 };
         timer.Tick += (_, _) => form.Close();
         form.Shown += async (_, _) =>
@@ -39,7 +40,7 @@ internal static class VisualTest
             timer.Start();
             try
             {
-                session = await EmbeddedSession.StartAsync(ConfigStore.Load(), new SessionItem { Name = "预览", Host = "127.0.0.1", Port = 22, Protocol = "ssh" }, host.Handle);
+                session = await (start = EmbeddedSession.StartAsync(ConfigStore.Load(), new SessionItem { Name = "预览", Host = "127.0.0.1", Port = 22, Protocol = "ssh" }, host.Handle));
                 session.Focus();
                 // The 900 ms delay gives the embedded window time to paint. The timer may already
                 // have closed the form, so IsDisposed is checked first.
@@ -57,6 +58,14 @@ internal static class VisualTest
             session?.Close();
         };
         Application.Run(form);
+        // The form can close while StartAsync is still running, before FormClosing could see the
+        // session. Messages are pumped until the start ends, and the session it gave is closed.
+        while (start is { IsCompleted: false })
+        {
+            Application.DoEvents();
+            System.Threading.Thread.Sleep(10);
+        }
+        if (start is { Status: System.Threading.Tasks.TaskStatus.RanToCompletion }) start.Result.Close();
     }
 
     private static void CapturePreview(Form form, Control host)
