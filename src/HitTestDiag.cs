@@ -164,17 +164,17 @@ internal static class HitTestDiag
             // Tab 0 is ordinary and tab 1 is locked. Both close rectangles below depend on this
             // order.
             tabs.SetState(["普通标签", "已锁定标签"], [false, true], 0, false, false);
-            var lockedClose2 = tabs.CloseRectangle(1);
-            var ordinaryClose2 = tabs.CloseRectangle(0);
-            var lockedPoint2 = new Point(lockedClose2.Left + (lockedClose2.Width / 2), lockedClose2.Top + (lockedClose2.Height / 2));
-            var ordinaryPoint2 = new Point(ordinaryClose2.Left + (ordinaryClose2.Width / 2), ordinaryClose2.Top + (ordinaryClose2.Height / 2));
-            var clientMap = tabs.Hit(lockedPoint2, out var lockedIdx);
-            var closeMap = tabs.Hit(ordinaryPoint2, out var ordinaryIdx2);
-            var ok = clientMap == TabHit.Tab && lockedIdx == 1;
-            var okClose = closeMap == TabHit.TabClose && ordinaryIdx2 == 0;
+            var lockedClose = tabs.CloseRectangle(1);
+            var ordinaryClose = tabs.CloseRectangle(0);
+            var lockedPoint = new Point(lockedClose.Left + (lockedClose.Width / 2), lockedClose.Top + (lockedClose.Height / 2));
+            var ordinaryPoint = new Point(ordinaryClose.Left + (ordinaryClose.Width / 2), ordinaryClose.Top + (ordinaryClose.Height / 2));
+            var lockedHit = tabs.Hit(lockedPoint, out var lockedIdx);
+            var ordinaryHit = tabs.Hit(ordinaryPoint, out var ordinaryIdx);
+            var ok = lockedHit == TabHit.Tab && lockedIdx == 1;
+            var okClose = ordinaryHit == TabHit.TabClose && ordinaryIdx == 0;
             var closeDisabled = !tabs.CloseEnabled;
-            sb.AppendLine($"  锁定标签 × 命中 = {clientMap}（期望 Tab，即不会触发关闭）：{(ok ? "OK" : "失败")}");
-            sb.AppendLine($"  普通标签 × 命中 = {closeMap}（期望 TabClose）：{(okClose ? "OK" : "失败")}");
+            sb.AppendLine($"  锁定标签 × 命中 = {lockedHit}（期望 Tab，即不会触发关闭）：{(ok ? "OK" : "失败")}");
+            sb.AppendLine($"  普通标签 × 命中 = {ordinaryHit}（期望 TabClose）：{(okClose ? "OK" : "失败")}");
             sb.AppendLine($"  存在锁定标签时右上角关闭按钮禁用 = {closeDisabled}");
 
             var toggles = 0;
@@ -182,7 +182,7 @@ internal static class HitTestDiag
 
             // Aims 14 px left of tab 0's close box, so the double click lands on the tab body and
             // not on the ×.
-            var doubleClickPoint = new Point(ordinaryClose2.Left - 14, ordinaryClose2.Top + (ordinaryClose2.Height / 2));
+            var doubleClickPoint = new Point(ordinaryClose.Left - 14, ordinaryClose.Top + (ordinaryClose.Height / 2));
             // OnMouseDoubleClick is not public, so it is invoked through reflection. If the method
             // is not found, the call is skipped, toggles stays 0, and the check reports a failure.
             typeof(TabStrip).GetMethod("OnMouseDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic)
