@@ -103,13 +103,12 @@ internal static class SelfTest
             var info = new ProcessStartInfo
             {
                 FileName = puttyPath,
-                Arguments = $"-ssh 127.0.0.1 -P 22",
+                Arguments = "-ssh 127.0.0.1 -P 22",
                 UseShellExecute = false,
                 WorkingDirectory = Path.GetDirectoryName(puttyPath) ?? AppContext.BaseDirectory,
             };
             process = Process.Start(info) ?? throw new InvalidOperationException("putty.exe 启动失败");
 
-            found = IntPtr.Zero;
             // 120 polls of 100 ms give the 12 seconds named in the error. If PuTTY exits early the
             // loop stops instead of waiting out the full time.
             for (int i = 0; i < 120; i++)
@@ -148,28 +147,27 @@ internal static class SelfTest
             lines.Add($"SetParent 后 GetParent = 0x{parent.ToInt64():X}，嵌入{(reparented ? "成功" : "失败")}");
             if (!reparented) exitCode = 3;
 
-            NativeMethods.RECT rect;
-            if (NativeMethods.GetClientRect(host.Handle, out rect))
+            if (NativeMethods.GetClientRect(host.Handle, out NativeMethods.RECT rect))
             {
                 int hw = rect.Right - rect.Left;
                 int hh = rect.Bottom - rect.Top;
                 lines.Add($"宿主客户区物理像素 = {hw} x {hh}");
-                bool laid = EmbeddedSession.ApplyLayout(found, host.Handle, config, out var info4);
-                lines.Add($"留白 = {info4.Pad}px，可见内框 = {info4.InnerW} x {info4.InnerH}");
-                lines.Add($"实测非客户区 = 左{info4.NcLeft} 上{info4.NcTop} 右{info4.NcRight} 下{info4.NcBottom}px");
-                lines.Add($"最终窗口 MoveWindow({info4.X},{info4.Y}) {info4.W}x{info4.H}");
-                lines.Add($"PuTTY 客户区 = {info4.ClientW} x {info4.ClientH}，相对宿主 = ({info4.RelLeft},{info4.RelTop})..({info4.RelRight},{info4.RelBottom})");
-                lines.Add("可视区域 SetWindowRgn = " + (info4.RegionOk ? "OK" : "失败"));
+                bool laid = EmbeddedSession.ApplyLayout(found, host.Handle, config, out var layout);
+                lines.Add($"留白 = {layout.Pad}px，可见内框 = {layout.InnerW} x {layout.InnerH}");
+                lines.Add($"实测非客户区 = 左{layout.NcLeft} 上{layout.NcTop} 右{layout.NcRight} 下{layout.NcBottom}px");
+                lines.Add($"最终窗口 MoveWindow({layout.X},{layout.Y}) {layout.W}x{layout.H}");
+                lines.Add($"PuTTY 客户区 = {layout.ClientW} x {layout.ClientH}，相对宿主 = ({layout.RelLeft},{layout.RelTop})..({layout.RelRight},{layout.RelBottom})");
+                lines.Add("可视区域 SetWindowRgn = " + (layout.RegionOk ? "OK" : "失败"));
                 if (NativeMethods.GetWindowRegionBox(found, out var reg))
                     lines.Add($"窗口区域矩形 = ({reg.Left},{reg.Top})..({reg.Right},{reg.Bottom})（窗口坐标，含非客户区）");
-                lines.Add($"隐藏 PuTTY 小图标子控件 = {info4.HiddenIcons} 个");
-                foreach (var c in info4.Children) lines.Add("  子窗口：" + c);
+                lines.Add($"隐藏 PuTTY 小图标子控件 = {layout.HiddenIcons} 个");
+                foreach (var c in layout.Children) lines.Add("  子窗口：" + c);
 
                 // The PuTTY client area may exceed the inner box by at most 1 px and sit at most 2
                 // px inside the padding. For example, with Pad = 8, RelLeft and RelTop must be at
                 // least 6.
-                bool fits = laid && info4.Ok && info4.ClientW <= info4.InnerW + 1 && info4.ClientH <= info4.InnerH + 1 &&
-                            info4.RelLeft >= info4.Pad - 2 && info4.RelTop >= info4.Pad - 2 && info4.RegionOk;
+                bool fits = laid && layout.Ok && layout.ClientW <= layout.InnerW + 1 && layout.ClientH <= layout.InnerH + 1 &&
+                            layout.RelLeft >= layout.Pad - 2 && layout.RelTop >= layout.Pad - 2 && layout.RegionOk;
                 lines.Add("终端行宽完整落在可见区内 = " + (fits ? "OK（不会再有输入跑到界面外）" : "不足"));
                 if (!fits) exitCode = 6;
                 LogStyle("③ 布局完成后", lines, found);
@@ -177,10 +175,10 @@ internal static class SelfTest
 
             // An empty result means no border bits remain. Bits PuTTY restores are reported as
             // acceptable because the window region clips them.
-            string packed = NativeMethods.DescribeBorderBits(found);
-            lines.Add("样式位 = " + (packed.Length == 0
+            string remaining = NativeMethods.DescribeBorderBits(found);
+            lines.Add("样式位 = " + (remaining.Length == 0
                 ? "已全部清零"
-                : "PuTTY 自行恢复 [" + packed + "]，由窗口区域裁剪隐藏"));
+                : "PuTTY 自行恢复 [" + remaining + "]，由窗口区域裁剪隐藏"));
 
             // 关闭标签：直接结束 PuTTY 进程，不发任何关闭消息。
             bool closeOk = VerifyClose(config, host.Handle, lines);
@@ -247,7 +245,7 @@ internal static class SelfTest
             session = task.Result;
             int pid = session.Process.Id;
 
-            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             session.Close();
             // Close must end the process within 1500 ms. Afterwards no top-level window may remain
             // for that process id, which would include an exit confirmation box.
@@ -281,7 +279,7 @@ internal static class SelfTest
         // GetWindowLongPtr is pointer-sized, so only the low 32 bits are printed as 8 hex digits.
         long style = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_STYLE).ToInt64();
         long exStyle = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GWL_EXSTYLE).ToInt64();
-        string packed = NativeMethods.DescribeBorderBits(hwnd);
-        lines.Add($"{tag}：STYLE=0x{style & 0xFFFFFFFFL:X8} EXSTYLE=0x{exStyle & 0xFFFFFFFFL:X8} 残留=[{packed}]");
+        string remaining = NativeMethods.DescribeBorderBits(hwnd);
+        lines.Add($"{tag}：STYLE=0x{style & 0xFFFFFFFFL:X8} EXSTYLE=0x{exStyle & 0xFFFFFFFFL:X8} 残留=[{remaining}]");
     }
 }
