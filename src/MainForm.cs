@@ -121,7 +121,8 @@ internal sealed class MainForm : Form
         // Caps the window at 90% of the screen. For example, on 1920×1080 the cap is 1728×972.
         int newW = Math.Min(w, (int)(screenW * 0.9)), newH = Math.Min(h, (int)(screenH * 0.9));
         if (newW == w && newH == h) return;
-        NativeMethods.SetWindowPos(Handle, IntPtr.Zero, 0, 0, newW, newH, 22u);   // SWP_NOMOVE | SWP_NOZORDER | SWP_NOACTIVATE
+        NativeMethods.SetWindowPos(Handle, IntPtr.Zero, 0, 0, newW, newH,
+            NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOZORDER | NativeMethods.SWP_NOACTIVATE);
         // SWP_NOMOVE kept the old top-left corner, so the shrunken window is recentred.
         CenterToScreen();
     }
@@ -427,9 +428,8 @@ internal sealed class MainForm : Form
                 }
                 foreach (var s in g)
                 {
-                    var copy = s;
-                    var mi = new ToolStripMenuItem(copy.Name + "    " + copy.EndPoint);
-                    mi.Click += (_, _) => _ = OpenAsync(copy);
+                    var mi = new ToolStripMenuItem(s.Name + "    " + s.EndPoint);
+                    mi.Click += (_, _) => _ = OpenAsync(s);
                     menu.Items.Add(mi);
                 }
                 if (groups.Count > 1) menu.Items.Add(new ToolStripSeparator());
