@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 
 namespace PuttyTab;
 

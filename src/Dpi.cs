@@ -9,8 +9,8 @@ internal static class Dpi
 {
     public static float Factor(Control control)
     {
-        // DeviceDpi is only read once the handle exists; before that 96 is assumed. Example: 144
-        // DPI gives 1.5, so Px(10) is 15.
+        // The window's DPI is only read once the handle exists; before that 96 is assumed.
+        // Example: 144 DPI gives 1.5, so Px(10) is 15.
         int dpi = control.IsHandleCreated ? (int)NativeMethods.GetDpiForWindow(control.Handle) : 96;
         return dpi <= 0 ? 1 : dpi / 96f;
     }
