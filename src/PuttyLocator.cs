@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
@@ -14,7 +15,7 @@ internal static class PuttyLocator
     /// </summary>
     public static string? Resolve(AppConfig config)
     {
-        var candidates = new System.Collections.Generic.List<string>();
+        var candidates = new List<string>();
 
         if (!string.IsNullOrWhiteSpace(config.PuttyPath))
         {
