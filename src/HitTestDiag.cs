@@ -83,8 +83,7 @@ internal static class HitTestDiag
             if (tabs is null || page is null)
             {
                 sb.AppendLine("未找到 TabStrip / StartPage，诊断中止");
-                File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "hittest.log"), sb.ToString(), Encoding.UTF8);
-                Console.WriteLine(sb.ToString());
+                // The finally block writes hittest.log and the console on this path too.
                 return 2;
             }
 
@@ -218,11 +217,11 @@ internal static class HitTestDiag
             catch
             {
             }
+            // The log is written next to the executable and overwritten on each run.
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "hittest.log"), sb.ToString(), Encoding.UTF8);
+            Console.WriteLine(sb.ToString());
         }
 
-        // The log is written next to the executable and overwritten on each run.
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "hittest.log"), sb.ToString(), Encoding.UTF8);
-        Console.WriteLine(sb.ToString());
         // Exit code 0 means no mismatches, 1 means at least one; 2 is returned earlier when
         // controls are missing.
         return bad == 0 ? 0 : 1;
